@@ -66,7 +66,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
             Enabled = true;                       // new entries are on; disabling is the deliberate act
             DaysMask = EveryDayMask;
             Hour = 7;
-            Mode = HvacMode.Radiant;
+            Mode = HvacMode.RadiantHeat;
         }
 
         /// <summary>True when the entry falls on the given weekday.</summary>

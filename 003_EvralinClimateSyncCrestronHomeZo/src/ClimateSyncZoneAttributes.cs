@@ -80,9 +80,9 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
             { HvacMode.Heat, "heat" },
             { HvacMode.Auto, "auto" },
             { HvacMode.Dry, "dry" },
-            { HvacMode.Radiant, "radiant" },
+            { HvacMode.RadiantHeat, "radiant" },
             { HvacMode.Fan, "fan" },
-            { HvacMode.Combined, "combined" },
+            { HvacMode.CombinedHeat, "combined" },
         };
 
         /// <summary>

@@ -175,9 +175,9 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
             HvacMode.Heat,
             HvacMode.Auto,
             HvacMode.Dry,
-            HvacMode.Radiant,
+            HvacMode.RadiantHeat,
             HvacMode.Fan,
-            HvacMode.Combined,
+            HvacMode.CombinedHeat,
         };
     }
 }

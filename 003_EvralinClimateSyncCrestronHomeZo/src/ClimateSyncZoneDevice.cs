@@ -1147,10 +1147,10 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
             if (propertyKey == FanSpeedKey)
             {
                 string label = value as string;
-                // Parsed by the catalogue into a ref argument; the label written back is the
+                // Parsed by the catalogue into an out argument; the label written back is the
                 // catalogue's display name for the parsed speed.
                 FanSpeed fan = default(FanSpeed);
-                if (!ClimateSyncCatalog.TryParseFanLabel(label, ref fan))
+                if (!ClimateSyncCatalog.TryParseFanLabel(label, out fan))
                 {
                     return new OperationResult(OperationResultCode.Error,
                                                "Unknown fan speed: " + label);
@@ -1237,7 +1237,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
             string fanSpeed)
         {
             FanSpeed fan = default(FanSpeed);
-            if (ClimateSyncCatalog.TryParseFanLabel(fanSpeed, ref fan))
+            if (ClimateSyncCatalog.TryParseFanLabel(fanSpeed, out fan))
             {
                 _gateway.SetZoneFanSpeed(ZoneNumber, fan);
             }
@@ -1785,9 +1785,9 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
         private HvacMode DefaultScheduleMode()
         {
             List<HvacMode> enabled = _config.EnabledModes();
-            // Preference runs Heat, then SelfHeat, then Auto; a zone with none of these enabled
+            // Preference runs Heat, then RadiantHeat, then Auto; a zone with none of these enabled
             // takes its first enabled mode, or Off if it has none.
-            foreach (HvacMode preferred in new[] { HvacMode.Heat, HvacMode.SelfHeat, HvacMode.Auto })
+            foreach (HvacMode preferred in new[] { HvacMode.Heat, HvacMode.RadiantHeat, HvacMode.Auto })
             {
                 if (enabled.Contains(preferred))
                 {
@@ -1950,7 +1950,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
                         break;
                     }
                     FanSpeed fan = default(FanSpeed);
-                    if (!ClimateSyncCatalog.TryParseFanLabel(text, ref fan))
+                    if (!ClimateSyncCatalog.TryParseFanLabel(text, out fan))
                     {
                         return;
                     }
