@@ -50,6 +50,13 @@ namespace Evralin.ClimateSync.CrestronHome
         private CTimer _pairingGraceTimer;
         private CTimer _scheduleTimer;
         private bool _disposed;
+        /// <summary>
+        /// Set while a zone write runs on this thread. The controller hands back its own copy of
+        /// the write at once; that copy is not the board's report, so OnZoneUpdated leaves the
+        /// zone alone and the delayed status read confirms the write or has the zone resend it.
+        /// </summary>
+        [ThreadStatic]
+        private static bool _writingToBoard;
         private bool _pairingGraceElapsed;
         /// <summary>
         /// Remaining retries for the identity and settings requests; both are refilled on every
@@ -431,7 +438,7 @@ namespace Evralin.ClimateSync.CrestronHome
         /// </summary>
         private void OnZoneUpdated(ZoneStatus status)
         {
-            if (_disposed || status == null) return;
+            if (_disposed || status == null || _writingToBoard) return;
 
             int zone = status.ZoneNumber;
             bool online = _controller.ZoneIsOnline(zone);
@@ -532,20 +539,36 @@ namespace Evralin.ClimateSync.CrestronHome
         /// </summary>
         public void SetZoneSetpoint(int zone, double celsius)
         {
-            _controller.SetZoneSetpoint(zone, celsius);
+            WriteToBoard(() => _controller.SetZoneSetpoint(zone, celsius));
             ScheduleReconcile();
         }
 
         public void SetZoneMode(int zone, HvacMode mode)
         {
-            _controller.SetZoneMode(zone, mode);
+            WriteToBoard(() => _controller.SetZoneMode(zone, mode));
             ScheduleReconcile();
         }
 
         public void SetZoneFanSpeed(int zone, FanSpeed fan)
         {
-            _controller.SetZoneFanSpeed(zone, fan);
+            WriteToBoard(() => _controller.SetZoneFanSpeed(zone, fan));
             ScheduleReconcile();
+        }
+
+        /// <summary>
+        /// Runs a zone write with _writingToBoard set on this thread.
+        /// </summary>
+        private static void WriteToBoard(Action write)
+        {
+            _writingToBoard = true;
+            try
+            {
+                write();
+            }
+            finally
+            {
+                _writingToBoard = false;
+            }
         }
 
         public void RequestRefresh()
