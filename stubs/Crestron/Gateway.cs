@@ -84,8 +84,8 @@ namespace Crestron.RAD.DeviceTypes.Gateway
         /// <summary>Interfaces the driver offers beyond its own class's.</summary>
         public CapabilityRegistry Capabilities { get; } = new CapabilityRegistry();
 
-        public byte Id { get; set; }
-        public int Port { get; set; }
+        public byte Id { get; }
+        public int Port { get; }
         public bool EnableLogging { get; set; }
         public Action<string> CustomLogger { get; set; }
         public bool EnableAutoReconnect { get; set; }
