@@ -47,6 +47,10 @@ namespace Evralin.ClimateSync.Tests
                 rig.Start();
                 rig.Receive("Zone 1 Name: Lounge", GatewayRig.Row(1, 21), "135: 16", "136: 30");
                 Assert.Equal(2, rig.Protocol.PairedDevices.Count);
+
+                // A zone pairing before the board reports a restored zone's limits keeps them.
+                rig.Receive("Zone 2 Name: Hall", GatewayRig.Row(2, 21), "235: 5", "236: 30");
+                Assert.Equal("M4|1:16:30=Lounge;3:5:35=Study;2:5:30=Hall", rig.Settings["climatesync-roster"]);
             }
         }
 

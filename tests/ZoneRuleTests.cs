@@ -34,6 +34,20 @@ namespace Evralin.ClimateSync.Tests
                 zone.WriteProperty("Setpoint", 26);
                 rig.Receive(GatewayRig.Row(1, 26), GatewayRig.Row(1, 26));
                 Assert.Equal(1, rig.Sent("ST1,260"));
+
+                // Going back to the board's value before it reports the other change is sent
+                // too, and the panel's echo of it leaves it pending.
+                zone.WriteProperty("Setpoint", 24);
+                zone.WriteProperty("Setpoint", 26);
+                zone.WriteProperty("Setpoint", 26);
+                rig.Receive(GatewayRig.Row(1, 24));
+                Assert.Equal(3, rig.Sent("ST1,260"));
+                zone.WriteProperty("HvacMode", "AC Cool");
+                zone.WriteProperty("HvacMode", "AC Heat");
+                zone.WriteProperty("FanSpeed", "High");
+                zone.WriteProperty("FanSpeed", "Auto");
+                Assert.Equal(1, rig.Sent("MODE1,1"));
+                Assert.Equal(1, rig.Sent("FS1,3"));
             }
         }
 

@@ -78,7 +78,7 @@ namespace Evralin.ClimateSync.CrestronHome
                     "What to call " + displayName + " on this board (for example UFH, Radiator or Towel " +
                     "Radiator). Applies to every zone unless that zone overrides it. Leave blank for " +
                     displayName + ".",
-                    true, UserAttributeRequiredForConnectionType.Always,
+                    true, UserAttributeRequiredForConnectionType.Optional,
                     UserAttributeDataType.String, string.Empty);
             }
 

@@ -101,6 +101,11 @@ namespace Evralin.ClimateSync.CrestronHome
         public Action<string, object> StoreSetting { get; set; }
 
         private const string RosterSettingKey = "climatesync-roster";
+        /// <summary>
+        /// The ":min:max" part of each restored zone's saved entry, by zone number; PersistRoster
+        /// writes it again until the board reports the zone's limits.
+        /// </summary>
+        private readonly Dictionary<int, string> _restoredLimits = new Dictionary<int, string>();
 
         /// <summary>
         /// Wires the controller's output through the paced queue and subscribes to its events. The
@@ -248,15 +253,18 @@ namespace Evralin.ClimateSync.CrestronHome
 
         /// <summary>
         /// Does nothing while a transmit timer already exists, so repeated calls from
-        /// SendDeviceCommand create only one timer.
+        /// SendDeviceCommand, on any thread, create only one timer.
         /// </summary>
         private void StartTransmitter()
         {
-            if (_disposed || _txTimer != null) return;
+            lock (_txLock)
+            {
+                if (_disposed || _txTimer != null) return;
 
-            // A first start with no hold in place still waits the settle period before sending.
-            if (_txHoldUntil == DateTime.MinValue) _txHoldUntil = DateTime.Now.AddSeconds(BannerSettleSeconds);
-            _txTimer = new CTimer(TransmitTick, null, TransmitIntervalMs, TransmitIntervalMs);
+                // A first start with no hold in place still waits the settle period before sending.
+                if (_txHoldUntil == DateTime.MinValue) _txHoldUntil = DateTime.Now.AddSeconds(BannerSettleSeconds);
+                _txTimer = new CTimer(TransmitTick, null, TransmitIntervalMs, TransmitIntervalMs);
+            }
         }
 
         private void StopTransmitter()
@@ -840,6 +848,7 @@ namespace Evralin.ClimateSync.CrestronHome
                             CustomLogger = CustomLogger
                         };
                         _zoneDevices.Add(zone, restored);
+                        _restoredLimits[zone] = ":" + head[1] + ":" + head[2];
                     }
                     AddPairedDevice(restored.PairedDeviceInformation, restored);
                     ClimateSyncDiag.Write(_board.Label, "restored zone " + zone + " '" + restoredName + "' range " + restored.SetpointRangeLabel
@@ -855,8 +864,9 @@ namespace Evralin.ClimateSync.CrestronHome
 
         /// <summary>
         /// Writes the label, a pipe, then semicolon-separated entries. Limits are cast to int,
-        /// which truncates, so 16.5 is saved as 16. A zone whose limits are unknown is written
-        /// without the ":min:max" part, and RestorePairedZones skips such entries.
+        /// which truncates, so 16.5 is saved as 16. A restored zone keeps its saved limits until
+        /// the board reports them. A zone whose limits are unknown is written without the
+        /// ":min:max" part, and RestorePairedZones skips such entries.
         /// </summary>
         private void PersistRoster()
         {
@@ -872,10 +882,15 @@ namespace Evralin.ClimateSync.CrestronHome
                 first = false;
                 var status = _controller.GetZoneSnapshot(device.ZoneNumber);
                 builder.Append(device.ZoneNumber.ToString(CultureInfo.InvariantCulture));
+                string restoredLimits;
                 if (status != null && status.SetpointMinC.HasValue && status.SetpointMaxC.HasValue)
                 {
                     builder.Append(':').Append(((int)status.SetpointMinC.Value).ToString(CultureInfo.InvariantCulture))
                            .Append(':').Append(((int)status.SetpointMaxC.Value).ToString(CultureInfo.InvariantCulture));
+                }
+                else if (_restoredLimits.TryGetValue(device.ZoneNumber, out restoredLimits))
+                {
+                    builder.Append(restoredLimits);
                 }
                 // Semicolons and pipes in names become spaces so they cannot split the entry or
                 // the label section on restore.

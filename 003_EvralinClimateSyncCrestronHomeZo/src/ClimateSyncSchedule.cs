@@ -206,6 +206,9 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
                 // A duplicate id would make remove/toggle ambiguous.
                 if (string.IsNullOrEmpty(entry.Id) || FindLocked(entry.Id) != null)
                     entry.Id = "sched" + _nextId.ToString(CultureInfo.InvariantCulture);
+                // A caller's id may already hold the number, so the counter moves on past it.
+                while (FindLocked(entry.Id) != null)
+                    entry.Id = "sched" + (++_nextId).ToString(CultureInfo.InvariantCulture);
                 // The counter advances on every add, even when the caller's id is kept, so
                 // generated ids stay unique but may skip numbers.
                 _nextId++;

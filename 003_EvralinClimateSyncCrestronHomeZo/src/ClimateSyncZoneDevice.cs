@@ -959,17 +959,17 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
         }
 
         /// <summary>
-        /// Records what the user wants, shows it at once and sends it.  A value already shown
-        /// or already reported by the board is not sent again.
+        /// Records what the user wants, shows it at once and sends it.  A value already shown,
+        /// or already reported by the board while nothing else is pending, is not sent again.
         /// </summary>
         private void RequestSetpoint(int celsius)
         {
-            // Returns before anything is shown or sent when the value is already on display or
-            // already what the board reports; any pending setpoint is dropped, and the next poll
-            // then shows the board's value.
-            if (celsius == _lastPublishedSetpointC || celsius == _deviceSetpointC)
+            // Returns before anything is shown or sent when the value is already on display (a
+            // pending setpoint stays pending) or, with nothing pending, already what the board
+            // reports. Going back to the board's value while another is pending is sent, as the
+            // board may already have taken the other.
+            if (celsius == _lastPublishedSetpointC || (!_pendingSetpointC.HasValue && celsius == _deviceSetpointC))
             {
-                _pendingSetpointC = null;
                 return;
             }
 
@@ -1086,11 +1086,9 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
                 {
                     string chosen = value as string;
                     // A value equal to the last published state is taken as an echo, not a press,
-                    // and only clears any pending mode.
+                    // and changes nothing; a pending mode stays pending.
                     if (chosen == _lastPublishedOnOff)
                     {
-                        // The board's own report coming back, not the user.
-                        _pendingMode = null;
                         return new OperationResult(OperationResultCode.Success);
                     }
 
@@ -1102,10 +1100,10 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
                     _currentMode = onOffMode;
                     Commit();
 
-                    // Nothing is sent when the board already reports that mode.
-                    if (_deviceMode == onOffMode)
+                    // Nothing is sent when the board already reports that mode and no other is
+                    // pending.
+                    if (_deviceMode == onOffMode && !_pendingMode.HasValue)
                     {
-                        _pendingMode = null;
                         return new OperationResult(OperationResultCode.Success);
                     }
 
@@ -1131,10 +1129,10 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
                 _hvacMode.Value = _config.DisplayName(mode);
                 Commit();
 
-                // A mode the board already reports clears any pending mode and sends nothing.
-                if (_deviceMode == mode)
+                // A mode the board already reports sends nothing, unless another mode is still
+                // pending, which the board may already have taken.
+                if (_deviceMode == mode && !_pendingMode.HasValue)
                 {
-                    _pendingMode = null;
                     return new OperationResult(OperationResultCode.Success);
                 }
 
@@ -1159,9 +1157,8 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
                 _fanSpeed.Value = ClimateSyncCatalog.DisplayName(fan);
                 Commit();
 
-                if (_deviceFan == fan)
+                if (_deviceFan == fan && !_pendingFan.HasValue)
                 {
-                    _pendingFan = null;
                     return new OperationResult(OperationResultCode.Success);
                 }
 
