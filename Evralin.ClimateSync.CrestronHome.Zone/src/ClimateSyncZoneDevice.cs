@@ -328,7 +328,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
                 // other key, such as m2, is placed before "-zone-". Ids stay distinct only as long
                 // as each board's key does.
                 string number = ZoneNumber.ToString(CultureInfo.InvariantCulture);
-                return _config.Board.LabelKey == "m1"
+                return _config.Board.LabelKey == ClimateSyncBoardConfig.LegacyLabelKey
                     ? "climatesync-zone-" + number
                     : "climatesync-" + _config.Board.LabelKey + "-zone-" + number;
             }
@@ -374,7 +374,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
             // callbacks, not here.
             AddUserAttribute(
                 UserAttributeType.OrgSpecific,
-                "zone-onoff",
+                ClimateSyncZoneAttributes.OnOffId,
                 "On/Off zone (fan or pump)",
                 "Tick for a zone that is simply switched on and off - an extractor fan, a pump, a towel rail. The zone is then shown as a single On/Off control with no temperature, no mode and no fan speed, and always runs in Fan mode.",
                 true,
@@ -384,7 +384,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
 
             AddUserAttribute(
                 UserAttributeType.OrgSpecific,
-                "zone-onoff-name",
+                ClimateSyncZoneAttributes.OnOffNameId,
                 "Name for the On/Off control",
                 "What to call the On/Off control on an On/Off zone - for example Bathroom Fan, Extractor or Towel Rail. Leave blank to use the zone's own name.",
                 true,
@@ -394,7 +394,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
 
             AddUserAttribute(
                 UserAttributeType.OrgSpecific,
-                "zone-hotwater",
+                ClimateSyncZoneAttributes.HotWaterId,
                 "Temperature list instead of dial",
                 "Ticked, this zone is controlled with a list of temperatures instead of the usual climate dial. The dial handles the full range including hot water, so leave this unticked unless a particular zone does better with a list.",
                 true,
@@ -475,7 +475,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
 
             // Trimmed name for the On/Off control; blank makes the control use the zone name.
             // ApplySetpointRange is where the label is actually applied.
-            if (attributeId == "zone-onoff-name")
+            if (attributeId == ClimateSyncZoneAttributes.OnOffNameId)
             {
                 _onOffName = (value ?? string.Empty).Trim();
                 ApplySetpointRange();
@@ -502,7 +502,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
             // The On/Off and list ticks report true only on a real change, since each change
             // re-runs ApplySetpointRange. Mode and fan ticks report true whenever the id matches,
             // even when the value is the same.
-            if (attributeId == "zone-onoff")
+            if (attributeId == ClimateSyncZoneAttributes.OnOffId)
             {
                 if (_onOffSetting == value)
                 {
@@ -513,7 +513,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
                 return true;
             }
 
-            if (attributeId == "zone-hotwater")
+            if (attributeId == ClimateSyncZoneAttributes.HotWaterId)
             {
                 if (_hotWaterSetting == value)
                 {
@@ -1839,9 +1839,9 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
             // Masks hold day n at bit n: 127 has all seven bits, 31 bits 0 to 4 and 96 bits 5 and
             // 6; a single bit names that day, and anything else, including 0, gets the mixed-days
             // label.
-            if (mask == 127) return EveryDayLabel;
-            if (mask == 31)  return WeekdaysLabel;
-            if (mask == 96)  return WeekendLabel;
+            if (mask == ScheduleEntry.EveryDayMask) return EveryDayLabel;
+            if (mask == ScheduleEntry.WeekdayMask) return WeekdaysLabel;
+            if (mask == ScheduleEntry.WeekendMask) return WeekendLabel;
             for (int day = 0; day < 7; day++)
             {
                 if (mask == 1 << day)
@@ -1856,9 +1856,9 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
         {
             // Inverse of DayLabelFor for the offered labels; the mixed-days label and anything
             // unknown give -1, which the caller ignores.
-            if (label == EveryDayLabel) return 127;
-            if (label == WeekdaysLabel) return 31;
-            if (label == WeekendLabel)  return 96;
+            if (label == EveryDayLabel) return ScheduleEntry.EveryDayMask;
+            if (label == WeekdaysLabel) return ScheduleEntry.WeekdayMask;
+            if (label == WeekendLabel) return ScheduleEntry.WeekendMask;
             for (int day = 0; day < 7; day++)
             {
                 if (label == ScheduleEntry.DayName(day))

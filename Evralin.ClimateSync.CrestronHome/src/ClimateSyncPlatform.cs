@@ -57,7 +57,7 @@ namespace Evralin.ClimateSync.CrestronHome
         /// </summary>
         private void CreateUserAttributes()
         {
-            AddUserAttribute(UserAttributeType.StandardProperty, "climatesync-board-label",
+            AddUserAttribute(UserAttributeType.StandardProperty, ClimateSyncZoneAttributes.BoardLabelId,
                 "ClimateSync Board (M1-M16)",
                 "Which ClimateSync board this is - M1, M2 ... M16. Leave blank and the board's own " +
                 "address is used, which is normally right and keeps two boards from clashing. Set it " +

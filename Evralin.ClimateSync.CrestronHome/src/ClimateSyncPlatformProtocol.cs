@@ -34,7 +34,7 @@ namespace Evralin.ClimateSync.CrestronHome
         /// Zone numbers run from 1 to ZoneCount in every scan, and restored zones outside this
         /// range are ignored.
         /// </summary>
-        private const int ZoneCount = 8;
+        private const int ZoneCount = ClimateSyncController.ZoneCount;
 
         private readonly ClimateSyncController _controller = new ClimateSyncController();
         private readonly ClimateSyncBoardConfig _board = new ClimateSyncBoardConfig();
@@ -680,7 +680,7 @@ namespace Evralin.ClimateSync.CrestronHome
                                              NumberStyles.Float,
                                              CultureInfo.InvariantCulture,
                                              out number);
-            if (attributeId == "climatesync-board-label")
+            if (attributeId == ClimateSyncZoneAttributes.BoardLabelId)
             {
                 string before = _board.Label;
                 _board.SetInstallerLabel(attributeValue);
@@ -706,7 +706,7 @@ namespace Evralin.ClimateSync.CrestronHome
                 }
             }
 
-            if (attributeId == "climatesync-poll-interval" && hasNumber)
+            if (attributeId == ClimateSyncPlatform.PollIntervalAttributeId && hasNumber)
             {
                 // The cast truncates and the value is then clamped. For example "12.9" gives 12,
                 // "1" gives 3 and "900" gives 300. An unchanged value leaves the timer alone.
