@@ -93,7 +93,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
                     using (var fs = new FileStream(p, FileMode.Append, FileAccess.Write))
                     using (var sw = new StreamWriter(fs))
                         sw.Write("---- ClimateSync trace opened at "
-                                 + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
+                                 + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss")
                                  + " (" + p + ") ----\r\n");
                     return p;
                 }
@@ -118,12 +118,10 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
                         _resolved = true;
 
                         // Each run starts with an empty /user file.
-                        foreach (string stale in new[] { "/user/ClimateSyncDiag.txt" })
-                        {
-                            // Deleting before Resolve means the /user candidate starts empty for
-                            // this run; a file at any other candidate is appended to.
-                            try { if (File.Exists(stale)) File.Delete(stale); } catch { }
-                        }
+                        string stale = "/user/" + FileName;
+                        // Deleting before Resolve means the /user candidate starts empty for
+                        // this run; a file at any other candidate is appended to.
+                        try { if (File.Exists(stale)) File.Delete(stale); } catch { }
                         _path = Resolve();
                         _written = 0;
                     }

@@ -1017,13 +1017,13 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
         protected override string GetUiDefinition(string uiFolderPath)
         {
             // Looked up with the CrestronIO file API; a missing file is logged and null returned.
-            string dashboard = Path.Combine(uiFolderPath, UiDefinitionFileName);
-            if (!File.Exists(dashboard))
+            string definitionPath = Path.Combine(uiFolderPath, UiDefinitionFileName);
+            if (!File.Exists(definitionPath))
             {
-                Log(string.Format("ERROR: UI definition not found at '{0}'", dashboard));
+                Log(string.Format("ERROR: UI definition not found at '{0}'", definitionPath));
                 return null;
             }
-            return File.ReadToEnd(dashboard, Encoding.UTF8);
+            return File.ReadToEnd(definitionPath, Encoding.UTF8);
         }
 
         protected override IOperationResult DoCommand(string command, string[] parameters)
@@ -1323,7 +1323,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
         {
             // Always one decimal with a dot, whatever the controller's culture: 21.46 gives
             // "21.5°C".
-            return celsius.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture) + "°C";
+            return celsius.ToString("0.0", CultureInfo.InvariantCulture) + "°C";
         }
 
         private static bool TryToDouble(object value, out double result)
@@ -1340,8 +1340,8 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
             if (text != null)
             {
                 // Invariant culture, so "21.5" parses but "21,5" does not.
-                return double.TryParse(text, System.Globalization.NumberStyles.Float,
-                                       System.Globalization.CultureInfo.InvariantCulture, out result);
+                return double.TryParse(text, NumberStyles.Float,
+                                       CultureInfo.InvariantCulture, out result);
             }
 
             result = 0;

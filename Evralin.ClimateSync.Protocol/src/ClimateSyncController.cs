@@ -306,8 +306,8 @@ namespace Evralin.ClimateSync.Protocol
                 return;
             }
 
-            var generic = RegisterRegex.Match(line);
-            if (generic.Success && TryApplyRegister(int.Parse(generic.Groups[1].Value, CultureInfo.InvariantCulture), int.Parse(generic.Groups[2].Value, CultureInfo.InvariantCulture)))
+            var register = RegisterRegex.Match(line);
+            if (register.Success && TryApplyRegister(int.Parse(register.Groups[1].Value, CultureInfo.InvariantCulture), int.Parse(register.Groups[2].Value, CultureInfo.InvariantCulture)))
                 return;
 
             var zoneName = ZoneNameRegex.Match(line);
