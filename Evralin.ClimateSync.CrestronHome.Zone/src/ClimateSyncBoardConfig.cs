@@ -105,14 +105,14 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
         /// <summary>
         /// Adopts the Partition Label from the swa. Once called, slave ids no longer change the label.
         /// </summary>
-        /// <param name="swa">Zero-based zone index, 0-15; anything outside that range is ignored.
-        /// Zone indices are 0-based here; Partition Labels stay 1-based (zone 0 → "M1").</param>
+        /// <param name="swa">Board rotary address, 0-15; anything outside that range is ignored.
+        /// Addresses are 0-based here; Partition Labels stay 1-based (address 0 → "M1").</param>
         /// <returns>True when the effective <see cref="Label"/> changed, so the caller can retire the
         /// Zone(s) the old label minted — same contract as <see cref="ApplyDetectedSlaveId"/>.</returns>
         public bool ApplyDetectedSwa(int swa)
         {
             if (swa < 0 || swa > 15) return false;
-            // Turns the zero-based index into a one-based label: swa 0 gives "M1" and swa 15 gives
+            // Turns the zero-based address into a one-based label: swa 0 gives "M1" and swa 15 gives
             // "M16".
             string detected = "M" + (swa + 1).ToString(System.Globalization.CultureInfo.InvariantCulture);
             lock (_lock)

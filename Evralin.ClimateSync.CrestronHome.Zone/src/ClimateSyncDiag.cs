@@ -39,7 +39,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
 
         /// <summary>
         /// Hard cap. When exceeded, the current file is discarded and the next write
-        /// starts a fresh one | bounded disk, and the file we keep always holds the
+        /// starts a fresh one: bounded disk, and the file we keep always holds the
         /// MOST RECENT history.
         /// </summary>
         private const long MaxBytes = 512 * 1024;

@@ -258,7 +258,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
 
         /// <summary>
         /// The enabled entries whose minute falls strictly after <paramref name="from"/> and at or
-        /// before <paramref name="to"/> | a checkpoint so each minute's changes are filed exactly once.
+        /// before <paramref name="to"/>, against a checkpoint so each minute's changes are filed exactly once.
         /// Times are compared as given; no time-zone conversion is done.
         /// </summary>
         public List<ScheduleEntry> Due(DateTime from, DateTime to)
@@ -336,7 +336,7 @@ namespace Evralin.ClimateSync.CrestronHome.Zone
             return sb.ToString();
         }
 
-        /// <summary>Replaces all entries from the semicolon-separated payload | leaves the schedule empty when the string is empty.</summary>
+        /// <summary>Replaces all entries from the semicolon-separated payload; leaves the schedule empty when the string is empty.</summary>
         public void Deserialize(string data)
         {
             // The old entries and the id counter are dropped even when the payload is empty.

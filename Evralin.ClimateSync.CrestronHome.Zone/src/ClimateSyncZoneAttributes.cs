@@ -11,7 +11,7 @@ using Evralin.ClimateSync.Protocol;
 namespace Evralin.ClimateSync.CrestronHome.Zone
 {
     /// <summary>
-    /// THE ONE place a Zone's surface ids are named. Every fixed id lives here as a constant and the
+    /// The one place a Zone's surface ids are named. Every fixed id lives here as a constant and the
     /// per-mode and per-fan ids are composed from lowercase ASCII keys, not restated as literals
     /// anywhere else.
     ///

@@ -12,7 +12,7 @@ using Evralin.ClimateSync.Protocol;
 namespace Evralin.ClimateSync.CrestronHome.Zone
 {
     /// <summary>
-    /// THE ZONE'S CONFIGURATION OBJECT: which modes and fan speeds are offered at this installation,
+    /// The zone's configuration: which modes and fan speeds are offered at this installation,
     /// and the names modes are shown under. Board-wide settings live in the shared
     /// <see cref="ClimateSyncBoardConfig"/>.
     /// </summary>
